@@ -7,24 +7,20 @@ using Xunit;
 
 namespace ModbusStressTester.Tests
 {
-    /// <summary>
-    /// The program as a user starts it, with the device stand-in joined by socat to a
-    /// pseudo-terminal of its own.
-    /// </summary>
+    // The program as a user starts it, with the device stand-in on a pseudo-terminal of its own.
     internal sealed class Session : IDisposable
     {
         private readonly DirectoryInfo _folder = Directory.CreateTempSubdirectory();
         private readonly BlockingCollection<string> _lines = new BlockingCollection<string>();
-        private readonly Process _device;
         private readonly Process _program;
 
         public Session(string readOnlyRegisters = "", string serialPorts = null)
         {
             var port = Path.Combine(_folder.FullName, "tty");
             var socat = new ProcessStartInfo("socat") { WorkingDirectory = AppContext.BaseDirectory };
-            socat.ArgumentList.Add(string.Format("pty,link={0},raw,echo=0", port));
+            socat.ArgumentList.Add("pty,raw,echo=0,link=" + port);
             socat.ArgumentList.Add(("EXEC:dotnet ModbusDevice.dll " + readOnlyRegisters).TrimEnd());
-            _device = Process.Start(socat);
+            Device = Process.Start(socat);
             for (int i = 0; i < 100 && !File.Exists(port); i++)
                 Thread.Sleep(50);
 
@@ -40,15 +36,15 @@ namespace ModbusStressTester.Tests
             _program.BeginOutputReadLine();
         }
 
+        public Process Device { get; }
+
         public void Type(params string[] lines)
         {
             foreach (var line in lines)
                 _program.StandardInput.WriteLine(line);
         }
 
-        /// <summary>
-        /// Reads the output up to the first line holding the text; false when none comes in time.
-        /// </summary>
+        // Reads the output up to the first line holding the text; false when none comes in time.
         public bool Sees(string text, int milliseconds = 30000)
         {
             var stopwatch = Stopwatch.StartNew();
@@ -60,15 +56,10 @@ namespace ModbusStressTester.Tests
             return false;
         }
 
-        public void StopDevice()
-        {
-            _device.Kill(true);
-        }
-
         public void Dispose()
         {
             _program.Kill(true);
-            _device.Kill(true);
+            Device.Kill(true);
             _folder.Delete(true);
         }
     }
@@ -105,16 +96,19 @@ namespace ModbusStressTester.Tests
             }
         }
 
+        // Register 7 is read-only on the device, 20 is not on it; no time for an answer is no response.
         [Theory]
-        [InlineData("3", "ReadingException: 0 WritingException: 0 Number of DeviceNotFoundException: 0", "0")]
-        [InlineData("20", "ReadingException: 3 WritingException: 0 Number of DeviceNotFoundException: 0", "100")]
-        [InlineData("7", "ReadingException: 0 WritingException: 3 Number of DeviceNotFoundException: 0", "0")]
-        public void StressTestCountsErrorsByKind(string register, string counts, string percentOfFails)
+        [InlineData("3", "", 0, 0, 0, 0)]
+        [InlineData("20", "", 3, 0, 0, 100)]
+        [InlineData("7", "", 0, 3, 0, 0)]
+        [InlineData("3", "0", 0, 0, 3, 100)]
+        public void StressTestCountsErrorsByKind(string register, string timeOut, int reading, int writing, int noResponse, int percentOfFails)
         {
             using var session = new Session("7");
-            session.Type(register, "", "3");
-            Assert.True(session.Sees("Current test: 3 " + counts));
-            Assert.True(session.Sees("Percent of fails: " + percentOfFails + "%"));
+            session.Type(register, timeOut, "3");
+            Assert.True(session.Sees(string.Format("Current test: 3 ReadingException: {0} WritingException: {1} Number of DeviceNotFoundException: {2}",
+                reading, writing, noResponse)));
+            Assert.True(session.Sees(string.Format("Percent of fails: {0}%", percentOfFails)));
         }
 
         [Fact]
@@ -123,7 +117,7 @@ namespace ModbusStressTester.Tests
             using var session = new Session();
             session.Type("", "", "");
             Assert.True(session.Sees("Current test: 2 "));
-            session.StopDevice();
+            session.Device.Kill(true);
             Assert.True(session.Sees("Test is terminated. Reason:"));
             Assert.True(session.Sees("Percent of done:"));
         }
