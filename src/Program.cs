@@ -60,7 +60,7 @@ namespace ModbusStressTester
         {
             Console.WriteLine("Press <Enter> for start test...");                        
             
-            // The prompt does not wait for a key; the search starts at once.
+            Console.ReadLine();
             if (Connect())
                 RunTest();
             else
@@ -112,9 +112,9 @@ namespace ModbusStressTester
                     i, numberOfReadException, numberOfWriteException, numberOfDeviceNotFoundException);
             }
 
-            // Write errors are not part of this rate. Example: 30 read plus 20 no-response errors
-            // in 10000 tests gives 0.5%.
-            var percentOfFails = 100 * (numberOfReadException + numberOfDeviceNotFoundException)/(double) _numberOfTests;
+            // Read, write and no-response errors all count. Example: 30 read, 20 write plus 50
+            // no-response errors in 10000 tests gives 1%.
+            var percentOfFails = 100 * (numberOfReadException + numberOfWriteException + numberOfDeviceNotFoundException)/(double) _numberOfTests;
 
             Console.WriteLine("Test done");
             Console.WriteLine("Percent of fails: {0}%", percentOfFails);

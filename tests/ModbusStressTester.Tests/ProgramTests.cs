@@ -75,6 +75,9 @@ namespace ModbusStressTester.Tests
             Assert.True(session.Sees("ModbusStressTester v.1.0.0.0"));
             session.Type("", "", "");
             Assert.True(session.Sees("Press <Enter> for start test..."));
+            Assert.False(session.Sees("Try to connect", 1000));
+            session.Type("");
+            Assert.True(session.Sees("Try to connect"));
         }
 
         [Fact]
@@ -82,16 +85,16 @@ namespace ModbusStressTester.Tests
         {
             using (var session = new Session())
             {
-                session.Type("", "", "1");
+                session.Type("", "", "1", "");
                 Assert.True(session.Sees("Compatible modbus device is found!"));
                 Assert.True(session.Sees("Device found and connected"));
             }
             using (var session = new Session(serialPorts: "/nonexistent/tty"))
             {
-                session.Type("", "", "1");
+                session.Type("", "", "1", "");
                 Assert.True(session.Sees("Port not available"));
                 Assert.True(session.Sees("No modbus devices found. Press <Enter> to search again..."));
-                session.Type("");
+                session.Type("", "");
                 Assert.True(session.Sees("Port not available"));
             }
         }
@@ -100,12 +103,12 @@ namespace ModbusStressTester.Tests
         [Theory]
         [InlineData("3", "", 0, 0, 0, 0)]
         [InlineData("20", "", 3, 0, 0, 100)]
-        [InlineData("7", "", 0, 3, 0, 0)]
+        [InlineData("7", "", 0, 3, 0, 100)]
         [InlineData("3", "0", 0, 0, 3, 100)]
         public void StressTestCountsErrorsByKind(string register, string timeOut, int reading, int writing, int noResponse, int percentOfFails)
         {
             using var session = new Session("7");
-            session.Type(register, timeOut, "3");
+            session.Type(register, timeOut, "3", "");
             Assert.True(session.Sees(string.Format("Current test: 3 ReadingException: {0} WritingException: {1} Number of DeviceNotFoundException: {2}",
                 reading, writing, noResponse)));
             Assert.True(session.Sees(string.Format("Percent of fails: {0}%", percentOfFails)));
@@ -115,7 +118,7 @@ namespace ModbusStressTester.Tests
         public void StressTestEndsOnAnotherErrorWithThePercentDone()
         {
             using var session = new Session();
-            session.Type("", "", "");
+            session.Type("", "", "", "");
             Assert.True(session.Sees("Current test: 2 "));
             session.Device.Kill(true);
             Assert.True(session.Sees("Test is terminated. Reason:"));
@@ -126,9 +129,9 @@ namespace ModbusStressTester.Tests
         public void EnterAfterTheResultStartsTheDialogAgain()
         {
             using var session = new Session();
-            session.Type("", "", "1");
+            session.Type("", "", "1", "");
             Assert.True(session.Sees("Percent of fails: 0%"));
-            session.Type("", "20", "", "1");
+            session.Type("", "20", "", "1", "");
             Assert.True(session.Sees("ModbusStressTester v.1.0.0.0"));
             Assert.True(session.Sees("Device found and connected"));
             Assert.True(session.Sees("Current test: 1 ReadingException: 1"));
