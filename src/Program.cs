@@ -22,11 +22,11 @@ namespace ModbusStressTester
             var assm = Assembly.GetExecutingAssembly();            
             Console.WriteLine(string.Format("ModbusStressTester v.{0}", assm.GetName().Version));            
             Thread.CurrentThread.CurrentUICulture = new CultureInfo("en-US");
-            SetValue();
+            while (!SetValue()) { }
             TestRunner();
         }
 
-        private static void SetValue()
+        private static bool SetValue()
         {
             try
             {
@@ -46,13 +46,13 @@ namespace ModbusStressTester
                 // Also parsed as UInt16, so more than 65535 tests throws instead of being
                 // accepted.
                 _numberOfTests = valueStr == string.Empty ? 10000 : Convert.ToUInt16(valueStr);
+                return true;
             }
             catch (Exception)
             {
                 Console.WriteLine("Incorrect value");
-                // Calls Main again from inside the handler, so each bad entry adds a stack level
-                // and repeats the version banner.
-                Main();
+                // Main asks for all three values again.
+                return false;
             }
         }
 

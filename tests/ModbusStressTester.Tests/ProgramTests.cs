@@ -72,7 +72,7 @@ namespace ModbusStressTester.Tests
             using var session = new Session();
             session.Type("abc");
             Assert.True(session.Sees("Incorrect value"));
-            Assert.True(session.Sees("ModbusStressTester v.1.0.0.0"));
+            Assert.True(session.Sees("Enter register address"));
             session.Type("", "", "");
             Assert.True(session.Sees("Press <Enter> for start test..."));
             Assert.False(session.Sees("Try to connect", 1000));
