@@ -91,8 +91,7 @@ namespace ModbusStressTester
 
         private List<string> GetPorts()
         {
-            var portList = _serialPortControl.FindCom();
-            return portList;
+            return _serialPortControl.FindCom();
         }
         
         /// <summary>

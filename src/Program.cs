@@ -19,8 +19,7 @@ namespace ModbusStressTester
 
         private static void Main()
         {
-            var assm = Assembly.GetExecutingAssembly();            
-            Console.WriteLine(string.Format("ModbusStressTester v.{0}", assm.GetName().Version));            
+            Console.WriteLine(string.Format("ModbusStressTester v.{0}", Assembly.GetExecutingAssembly().GetName().Version));            
             Thread.CurrentThread.CurrentUICulture = new CultureInfo("en-US");
             while (!SetValue()) { }
             TestRunner();
