@@ -100,7 +100,7 @@ namespace ModbusStressTester
         /// </summary>
         protected virtual void TestDevice(byte address)
         {
-            _modbusDriver.HoldingRegister.ReadByte(address, (ushort)(5));
+            _modbusDriver.HoldingRegister.ReadByte(address, 5);
         }        
     }
 }
